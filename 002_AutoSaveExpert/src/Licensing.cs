@@ -503,6 +503,7 @@ namespace AutoSaveExpert
         internal const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_LWIN = 0x5B;
         internal const int VK_LBUTTON = 1, VK_RBUTTON = 2, VK_MBUTTON = 4;
         private const uint KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002;
+        internal const int SW_RESTORE = 9;
 
         [DllImport("user32.dll")] internal static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] internal static extern bool SetForegroundWindow(IntPtr h);
