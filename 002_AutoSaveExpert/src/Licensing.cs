@@ -592,11 +592,12 @@ namespace AutoSaveExpert
         public bool UseKey = true;
         public bool AllOpen = false;    // opt-in
 
-        /// <summary>The configured chord, or the default chord if the stored text does not parse.</summary>
+        /// <summary>The configured chord, or the default chord if the stored text does not parse.
+        /// A chord that parses but is not valid (a plain "S") is returned as it is, for SaveNow to refuse.</summary>
         public Hotkey GetHotkey()
         {
             Hotkey h;
-            return AutoSaveExpert.Hotkey.TryParse(Hotkey, out h) ? h : AutoSaveExpert.Hotkey.Default;
+            return AutoSaveExpert.Hotkey.TryParse(Hotkey, out h) || h.Key != System.Windows.Forms.Keys.None ? h : AutoSaveExpert.Hotkey.Default;
         }
 
         public static Settings Load()

@@ -262,7 +262,8 @@ namespace AutoSaveExpert
         }
 
         /// <summary>
-        /// The validate flag is not read here; validation happens in Apply before Collect.
+        /// Without validate (Save now (test)) the chord on screen is kept even when it is not valid,
+        /// so that SaveNow reports it; Apply validates before it collects.
         /// </summary>
         private Settings Collect(bool validate)
         {
@@ -271,7 +272,7 @@ namespace AutoSaveExpert
                 Enabled = _chkEnabled.Checked,
                 IntervalMinutes = (int)_numInterval.Value,
                 IdleSeconds = (int)_numIdle.Value,
-                Hotkey = (_hk != null && _hk.IsValid) ? _hk.ToString() : "Ctrl+S",
+                Hotkey = (_hk != null && (_hk.IsValid || !validate)) ? _hk.ToString() : "Ctrl+S",
                 UseKey = _rbKey.Checked,
                 AllOpen = _rbAll.Checked && !_rbKey.Checked, // "all" is meaningless when simulating a key
                 OnlyIfModified = _chkModified.Checked,
