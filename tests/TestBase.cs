@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Windows.Forms;
+using AutoSaveExpert;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AutoSaveExpert.Tests;
+
+/// <summary>Each test starts with no settings, license, trial record or log, and never reaches a
+/// license server: its requests go to a closed port on this machine.</summary>
+public abstract class TestBase : IDisposable
+{
+    private readonly List<IDisposable> _owned = new List<IDisposable>();
+    protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ase-" + Guid.NewGuid().ToString("N"));
+
+    protected TestBase()
+    {
+        if (Directory.Exists(Settings.Dir)) Directory.Delete(Settings.Dir, true);
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AutoSaveExpert", "state.dat"));
+        using (var k = Registry.CurrentUser.OpenSubKey(@"Software\AutoSaveExpert", true)) k?.DeleteValue("t", false);
+        SetStatic("_info", null);
+        SetStatic("_stored", null);
+        SetStatic("_http", new HttpClient(new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:9"), UseProxy = true }));
+        Directory.CreateDirectory(Folder);
+    }
+
+    public void Dispose()
+    {
+        for (int i = _owned.Count - 1; i >= 0; i--) _owned[i].Dispose();
+        Directory.Delete(Folder, true);
+    }
+
+    private static void SetStatic(string field, object value) =>
+        typeof(Licensing).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+    internal static T Get<T>(object o, string field) =>
+        (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+    internal static object Call(object o, string method, params object[] args) =>
+        o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+
+    /// <summary>A file in this test's folder with the given text, or only its path when text is null.</summary>
+    protected string Doc(string name, string text)
+    {
+        string p = Path.Combine(Folder, name);
+        if (text != null) File.WriteAllText(p, text);
+        return p;
+    }
+
+    /// <summary>The stand-in Inventor with these files open.</summary>
+    protected Inventor.Application StartInventor(params string[] files)
+    {
+        var app = new Inventor.Application(files);
+        _owned.Add(app.Frame);
+        return app;
+    }
+
+    internal AutoSaver Saver(Inventor.Application app)
+    {
+        var saver = new AutoSaver(new InvHost(app));
+        _owned.Add(saver);
+        return saver;
+    }
+
+    /// <summary>Edits a document as the user does, in its tab.</summary>
+    protected static void Edit(Inventor.Application app, int tab, string text) =>
+        app.Frame.Tabs.TabPages[tab].Controls[0].Text = text;
+
+    /// <summary>Runs the automatic save's timer tick as if the interval had passed.</summary>
+    internal static void TickAfterInterval(AutoSaver saver)
+    {
+        saver.GetType().GetField("_last", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(saver, DateTime.Now.AddHours(-5));
+        Call(saver, "Tick", null, EventArgs.Empty);
+    }
+
+    internal static SettingsForm OpenSettings(AutoSaver saver, bool licenseTab)
+    {
+        saver.ShowSettings(licenseTab);
+        return System.Windows.Forms.Application.OpenForms.OfType<SettingsForm>().Single();
+    }
+
+    /// <summary>Lets the window's messages and awaited work run until done() or 20 s.</summary>
+    protected static void Pump(Func<bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(20);
+        while (!done() && DateTime.Now < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+    }
+
+    protected static string LogText => File.Exists(Log.Path_) ? File.ReadAllText(Log.Path_) : "";
+}
