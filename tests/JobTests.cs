@@ -48,15 +48,8 @@ public class JobTests : TestBase
     [Fact]
     public void Job3_TheIntervalSavesThroughInventorAndCountsATrialSave()
     {
-        new Settings { UseKey = false, IdleSeconds = 0 }.Save();
-        string path = Doc("a.ipt", "old");
-        var app = StartInventor(path);
-        var saver = Saver(app);
-        Edit(app, 0, "new");
-
-        TickAfterInterval(saver);
-        Assert.Equal("new", File.ReadAllText(path));
-        Assert.False(app.ActiveDocument.Dirty);
+        TickOnEditedDocument();
+        Assert.Equal("new", SavedText);
         Assert.Equal(99, Licensing.Current.SavesLeft);
         Assert.Contains("native save in Inventor 2026 (stand-in): 1 document", LogText);
     }
@@ -188,14 +181,8 @@ public class JobTests : TestBase
             ["Key"] = "ABCD-1234", ["ActivationId"] = "a1", ["Status"] = "granted",
             ["LastCheck"] = DateTime.UtcNow.AddDays(-Licensing.GraceDays - 1).ToString("o")
         });
-        new Settings { UseKey = false, IdleSeconds = 0 }.Save();
-        string path = Doc("a.ipt", "old");
-        var app = StartInventor(path);
-        var saver = Saver(app);
-        Edit(app, 0, "new");
-
-        TickAfterInterval(saver);
-        Assert.Equal("old", File.ReadAllText(path));
+        var saver = TickOnEditedDocument();
+        Assert.Equal("old", SavedText);
         Assert.Equal(LicenseKind.TrialOver, Licensing.Current.Kind);
         Assert.Contains("could not be checked online for more than 14 days", Licensing.Current.Summary);
         Assert.Equal("Trial finished — license needed", Get<ToolStripMenuItem>(saver, "_miStatus").Text);

@@ -47,14 +47,8 @@ public class AutoSaverTests : TestBase
     [Fact]
     public void NothingIsSavedWhileDisabled()
     {
-        new Settings { Enabled = false, UseKey = false, IdleSeconds = 0 }.Save();
-        string path = Doc("a.ipt", "old");
-        var app = StartInventor(path);
-        var saver = Saver(app);
-        Edit(app, 0, "new");
-
-        TickAfterInterval(saver);
-        Assert.Equal("old", File.ReadAllText(path));
+        TickOnEditedDocument(enabled: false);
+        Assert.Equal("old", SavedText);
         Assert.Equal(100, Licensing.Current.SavesLeft);
     }
 }

@@ -81,6 +81,20 @@ public abstract class TestBase : IDisposable
         Call(saver, "Tick", null, EventArgs.Empty);
     }
 
+    /// <summary>Edits a.ipt from "old" to "new" and ticks once the interval has passed, saving
+    /// through Inventor's Save.</summary>
+    internal AutoSaver TickOnEditedDocument(bool enabled = true)
+    {
+        new Settings { Enabled = enabled, UseKey = false, IdleSeconds = 0 }.Save();
+        var app = StartInventor(Doc("a.ipt", "old"));
+        var saver = Saver(app);
+        Edit(app, 0, "new");
+        TickAfterInterval(saver);
+        return saver;
+    }
+
+    protected string SavedText => File.ReadAllText(Path.Combine(Folder, "a.ipt"));
+
     internal static SettingsForm OpenSettings(AutoSaver saver, bool licenseTab)
     {
         saver.ShowSettings(licenseTab);

@@ -61,7 +61,9 @@ public sealed class MainFrame : Form
         Tools.Items.Add(new ToolStripLabel("Tools:"));
         Controls.Add(Tabs);
         Controls.Add(Tools);
-        // Windows records the foreground window as the user activates it.
+        // Windows records the foreground window when a new main window shows and when the user
+        // activates it (which needs a window manager under X).
+        Shown += (s, e) => SetForegroundWindow(Handle);
         Activated += (s, e) => SetForegroundWindow(Handle);
     }
 
