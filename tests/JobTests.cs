@@ -11,13 +11,11 @@ namespace AutoSaveExpert.Tests;
 /// <summary>One test per job of shared/JOBS.md, through the add-in as the program joins it.</summary>
 public class JobTests : TestBase
 {
-    private static string Manifest => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoSaveExpert.addin");
-
     [Fact]
     public void Job1_InventorLoadsTheManifestAndUnloadsOnClose()
     {
         var app = StartInventor(Doc("a.ipt", "part"));
-        var server = global::Inventor.Program.LoadAddIn(app, Manifest);
+        var server = LoadAddIn(app);
         var saver = Get<AutoSaver>(server, "_saver");
 
         Assert.True(Get<NotifyIcon>(saver, "_tray").Visible);
@@ -36,7 +34,7 @@ public class JobTests : TestBase
     public void Job2_TheToolsButtonOpensTheSettingsWindow()
     {
         var app = StartInventor();
-        var server = global::Inventor.Program.LoadAddIn(app, Manifest);
+        var server = LoadAddIn(app);
         app.Frame.Tools.Items.OfType<ToolStripButton>().Single().PerformClick();
 
         var form = Application.OpenForms.OfType<SettingsForm>().Single();
@@ -128,6 +126,7 @@ public class JobTests : TestBase
         Assert.False(Get<Button>(form, "_btnDeactivate").Enabled);
         Assert.Contains(summary.Parent.Controls.OfType<Label>(), l => l.Text.Contains("This computer: " + Licensing.MachineId));
 
+        Get<TextBox>(form, "_txtLicenseKey").Text = "  ";
         activate.PerformClick();
         Pump(() => activate.Enabled);
         Assert.Equal("Paste the license key first.", result.Text);
@@ -139,6 +138,7 @@ public class JobTests : TestBase
         Assert.Equal(Color.Firebrick, result.ForeColor);
         Assert.Equal("ABCD-1234", Get<TextBox>(form, "_txtLicenseKey").Text);
         Assert.Equal(LicenseKind.Trial, Licensing.Current.Kind);
+        Assert.False(File.Exists(Path.Combine(Settings.Dir, "license.ini")));
     }
 
     [Fact]

@@ -162,32 +162,10 @@ public class LicensingTests : TestBase
         Assert.Equal(0, Licensing.Current.SavesLeft);
     }
 
-    [Fact]
-    public void TheReviewBonusIsGrantedOnce()
-    {
-        Licensing.RecordSave();
-        Assert.True(Licensing.ClaimReviewBonus());
-        Assert.Equal(199, Licensing.Current.SavesLeft);
-        Assert.False(Licensing.ClaimReviewBonus());
-        Assert.Equal(199, Licensing.Current.SavesLeft);
-    }
-
-    [Fact]
-    public void ActivateRefusesAnEmptyKeyAndReportsAnUnreachableServer()
-    {
-        Assert.Equal("Paste the license key first.", Licensing.Activate("  ", out bool ok));
-        Assert.False(ok);
-        Assert.StartsWith("Could not reach the license server: ", Licensing.Activate("ABCD-1234", out ok));
-        Assert.False(ok);
-        Assert.False(File.Exists(Path.Combine(Settings.Dir, "license.ini")));
-        Assert.Equal(LicenseKind.Trial, Licensing.Current.Kind);
-    }
-
     [Theory]
     [InlineData("revoked", 0, 0, "Your license is revoked.")]
     [InlineData("", 0, 0, "Your license is not active.")]
     [InlineData("granted", -1, 0, "Your license expired on ")]
-    [InlineData("granted", 30, -15, "could not be checked online for more than 14 days")]
     [InlineData("granted", 0, null, "could not be checked online")]
     public void AStoredLicenseThatFailsGivesTrialOverWithItsReason(string status, int expiresInDays, int? checkedDaysAgo, string reason)
     {

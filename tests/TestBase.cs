@@ -18,7 +18,7 @@ namespace AutoSaveExpert.Tests;
 /// license server: its requests go to a closed port on this machine.</summary>
 public abstract class TestBase : IDisposable
 {
-    private readonly List<IDisposable> _owned = new List<IDisposable>();
+    private readonly List<Action> _cleanup = new List<Action>();
     protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ase-" + Guid.NewGuid().ToString("N"));
 
     protected TestBase()
@@ -34,7 +34,7 @@ public abstract class TestBase : IDisposable
 
     public void Dispose()
     {
-        for (int i = _owned.Count - 1; i >= 0; i--) _owned[i].Dispose();
+        for (int i = _cleanup.Count - 1; i >= 0; i--) _cleanup[i]();
         Directory.Delete(Folder, true);
     }
 
@@ -59,14 +59,22 @@ public abstract class TestBase : IDisposable
     protected Inventor.Application StartInventor(params string[] files)
     {
         var app = new Inventor.Application(files);
-        _owned.Add(app.Frame);
+        _cleanup.Add(app.Frame.Dispose);
         return app;
+    }
+
+    /// <summary>The add-in, loaded through its manifest as the stand-in Inventor loads it.</summary>
+    protected Inventor.ApplicationAddInServer LoadAddIn(Inventor.Application app)
+    {
+        var server = global::Inventor.Program.LoadAddIn(app, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoSaveExpert.addin"));
+        _cleanup.Add(server.Deactivate);
+        return server;
     }
 
     internal AutoSaver Saver(Inventor.Application app)
     {
         var saver = new AutoSaver(new InvHost(app));
-        _owned.Add(saver);
+        _cleanup.Add(saver.Dispose);
         return saver;
     }
 
