@@ -121,6 +121,7 @@ public class JobTests : TestBase
         var summary = Get<Label>(form, "_lblLicense");
         var result = Get<Label>(form, "_lblLicenseResult");
         var activate = Get<Button>(form, "_btnActivate");
+        Assert.Equal(1, Get<TabControl>(form, "_tabs").SelectedIndex);
         Assert.Equal("Free trial: 100 of 100 automatic saves left", summary.Text);
         Assert.Equal(SystemColors.ControlText, summary.ForeColor);
         Assert.False(Get<Button>(form, "_btnDeactivate").Enabled);
@@ -165,7 +166,7 @@ public class JobTests : TestBase
         try
         {
             var saver = Saver(StartInventor());
-            Get<NotifyIcon>(saver, "_tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Open log").PerformClick();
+            TrayItem(saver, "Open log").PerformClick();
             string seen = Path.Combine(Folder, "notepad.exe.seen");
             Pump(() => File.Exists(seen));
             Assert.Contains("started in Inventor", File.ReadAllText(seen));

@@ -103,9 +103,13 @@ public abstract class TestBase : IDisposable
 
     protected string SavedText => File.ReadAllText(Path.Combine(Folder, "a.ipt"));
 
+    internal static ToolStripMenuItem TrayItem(AutoSaver saver, string text) =>
+        Get<NotifyIcon>(saver, "_tray").ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
+
+    /// <summary>Opens the settings window from the tray's Settings… or License… item.</summary>
     internal static SettingsForm OpenSettings(AutoSaver saver, bool licenseTab)
     {
-        saver.ShowSettings(licenseTab);
+        TrayItem(saver, licenseTab ? "License…" : "Settings…").PerformClick();
         return System.Windows.Forms.Application.OpenForms.OfType<SettingsForm>().Single();
     }
 
