@@ -511,6 +511,7 @@ namespace AutoSaveExpert
         [DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr h);
         [DllImport("user32.dll")] internal static extern bool IsIconic(IntPtr h);
         [DllImport("user32.dll")] internal static extern bool ShowWindow(IntPtr h, int cmd);
+        [DllImport("user32.dll")] internal static extern bool DestroyIcon(IntPtr h);
 
         internal static double IdleSeconds()
         {

@@ -1,8 +1,9 @@
 /* Stand-in for Windows' user32.dll on machines without it (built as libuser32.so).
- * It has only the ten functions that AutoSaveExpert's Native class imports. There is no
+ * It has only the eleven functions that AutoSaveExpert's Native class imports. There is no
  * keyboard, mouse or window manager here: every window is visible, enabled and restored,
  * nothing is held down, the foreground window is the one last set, and sent keys are
- * printed to standard error instead of being typed. */
+ * printed to standard error instead of being typed. Under Mono an icon handle is a libgdiplus
+ * image, so DestroyIcon disposes of that image. */
 #include <stdint.h>
 #include <stdio.h>
 #include <time.h>
@@ -27,6 +28,8 @@ int IsWindowVisible(void *h) { return h != 0; }
 int IsWindowEnabled(void *h) { return h != 0; }
 int IsIconic(void *h) { (void)h; return 0; }
 int ShowWindow(void *h, int cmd) { (void)h; (void)cmd; return 1; }
+int GdipDisposeImage(void *image);
+int DestroyIcon(void *h) { return GdipDisposeImage(h) == 0; }
 int SetForegroundWindow(void *h) { foreground = h; return 1; }
 void *GetForegroundWindow(void) { return foreground; }
 int16_t GetAsyncKeyState(int vk) { (void)vk; return 0; }
