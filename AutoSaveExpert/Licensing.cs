@@ -561,7 +561,7 @@ namespace AutoSaveExpert
     internal static class Log
     {
         private static readonly object Gate = new object();
-        internal static string Path_ { get { return System.IO.Path.Combine(Settings.Dir, "log.txt"); } }
+        internal static string FilePath { get { return System.IO.Path.Combine(Settings.Dir, "log.txt"); } }
         public static void Write(string line)
         {
             try
@@ -569,9 +569,9 @@ namespace AutoSaveExpert
                 lock (Gate)
                 {
                     System.IO.Directory.CreateDirectory(Settings.Dir);
-                    var fi = new System.IO.FileInfo(Path_);
+                    var fi = new System.IO.FileInfo(FilePath);
                     if (fi.Exists && fi.Length > 200 * 1024) fi.Delete();
-                    System.IO.File.AppendAllText(Path_, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + Environment.NewLine);
+                    System.IO.File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + line + Environment.NewLine);
                 }
             }
             catch { }

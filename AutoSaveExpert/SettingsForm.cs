@@ -100,7 +100,7 @@ namespace AutoSaveExpert
             RefreshLicense();
         }
 
-        private static Label Text_(string text, int x, int y, int w, int h, bool gray = false)
+        private static Label MakeLabel(string text, int x, int y, int w, int h, bool gray = false)
         {
             Label l = new Label { Text = text, AutoSize = false };
             l.SetBounds(x, y, w, h);
@@ -116,16 +116,16 @@ namespace AutoSaveExpert
             // -- timing ----------------------------------------------------
             GroupBox grpTime = new GroupBox { Text = "When" };
             grpTime.SetBounds(12, 50, 580, 112);
-            Label l1 = Text_("Save every", 16, 32, 140, 26);
+            Label l1 = MakeLabel("Save every", 16, 32, 140, 26);
             _numInterval.SetBounds(160, 29, 80, 28);
             _numInterval.Minimum = 1;
             _numInterval.Maximum = 240;
-            Label l1b = Text_("minutes", 250, 32, 100, 26);
-            Label l2 = Text_("Only after I stopped working for", 16, 70, 270, 26);
+            Label l1b = MakeLabel("minutes", 250, 32, 100, 26);
+            Label l2 = MakeLabel("Only after I stopped working for", 16, 70, 270, 26);
             _numIdle.SetBounds(290, 67, 80, 28);
             _numIdle.Minimum = 0;
             _numIdle.Maximum = 120;
-            Label l2b = Text_("seconds", 380, 70, 100, 26);
+            Label l2b = MakeLabel("seconds", 380, 70, 100, 26);
             grpTime.Controls.AddRange(new Control[] { l1, _numInterval, l1b, l2, _numIdle, l2b });
 
             // -- method ----------------------------------------------------
@@ -306,7 +306,7 @@ namespace AutoSaveExpert
             _lblLicense.SetBounds(16, 16, 570, 64);
             _lblLicense.Font = new Font(Font, FontStyle.Bold);
 
-            Label price = Text_("Price:  $5 / month   or   $100 one-time (permanent)", 16, 88, 570, 26);
+            Label price = MakeLabel("Price:  $5 / month   or   $100 one-time (permanent)", 16, 88, 570, 26);
 
             Button buy = new Button { Text = "Buy a license…" };
             buy.SetBounds(16, 122, 180, 36);
@@ -316,7 +316,7 @@ namespace AutoSaveExpert
             _btnReview.SetBounds(210, 122, 280, 36);
             _btnReview.Click += (s, e) => { _saver.ClaimReview(); RefreshLicense(); };
 
-            Label keyLbl = Text_("I already have a license key:", 16, 186, 570, 26);
+            Label keyLbl = MakeLabel("I already have a license key:", 16, 186, 570, 26);
             _txtLicenseKey.SetBounds(16, 214, 566, 30);
 
             _btnActivate.Text = "Activate on this computer";
@@ -329,7 +329,7 @@ namespace AutoSaveExpert
 
             _lblLicenseResult.SetBounds(16, 300, 566, 56);
 
-            Label note = Text_("This computer: " + Licensing.MachineId +
+            Label note = MakeLabel("This computer: " + Licensing.MachineId +
                 "\nA license works on one computer at a time. To move it, press Deactivate here, "
                 + "then activate it on the other computer.",
                 16, 440, 566, 60, true);

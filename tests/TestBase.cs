@@ -120,5 +120,5 @@ public abstract class TestBase : IDisposable
         while (!done() && DateTime.Now < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
     }
 
-    protected static string LogText => File.Exists(Log.Path_) ? File.ReadAllText(Log.Path_) : "";
+    protected static string LogText => File.Exists(Log.FilePath) ? File.ReadAllText(Log.FilePath) : "";
 }
