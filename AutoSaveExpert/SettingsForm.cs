@@ -306,13 +306,13 @@ namespace AutoSaveExpert
             _lblLicense.SetBounds(16, 16, 570, 64);
             _lblLicense.Font = new Font(Font, FontStyle.Bold);
 
-            Label price = MakeLabel("Price:  $5 / month   or   $100 one-time (permanent)", 16, 88, 570, 26);
+            Label price = MakeLabel("Price:  " + Licensing.PriceText, 16, 88, 570, 26);
 
             Button buy = new Button { Text = "Buy a license…" };
             buy.SetBounds(16, 122, 180, 36);
             buy.Click += (s, e) => Licensing.OpenBuyPage();
 
-            _btnReview.Text = "Leave a review → +" + 100.ToString() + " free saves";
+            _btnReview.Text = "Leave a review → +" + Licensing.ReviewBonusSaves + " free saves";
             _btnReview.SetBounds(210, 122, 280, 36);
             _btnReview.Click += (s, e) => { _saver.ClaimReview(); RefreshLicense(); };
 
