@@ -292,8 +292,7 @@ namespace AutoSaveExpert
                 _txtKey.Focus();
                 return false;
             }
-            Settings s = Collect(true);
-            s.Save();
+            Collect(true).Save();
             return true;
         }
 
