@@ -7,5 +7,5 @@ dotnet build -nologo -v q -clp:ErrorsOnly "$here/AutoSaveExpert/AutoSaveExpert.c
 out="$here/AutoSaveExpert/bin/Debug/net48"
 export PATH="$here/stubs/bin:$PATH"
 set -- mono "$out/Inventor.exe" "$out/AutoSaveExpert.addin" "$@"
-[ -n "$DISPLAY" ] || set -- xvfb-run -a "$@"
+[ -n "$DISPLAY" ] || set -- xvfb-run -a -s -noreset "$@"
 exec "$@"
